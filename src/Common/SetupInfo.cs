@@ -160,6 +160,9 @@ namespace AutoXSetup.Common
 
         public string url { get; set; }
 
+        //下载记录服务地址
+        public string ApiUrl { set; get; } = "https://api.example/";
+
         public Dictionary<string, object> config_dic;
         private string osVersion = "";
 

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using AutoXSetup.Common;
 using AutoXSetup.Help;
-using ClickerUpdateHelper.Updater.Helpers.Log;
 using System.Web.Script.Serialization;
 
 namespace AutoXSetup.Help

@@ -12,7 +12,7 @@ namespace AutoXSetup.Help
         {
             // 创建请求对象,并设置参数
             RequestParameters<string> request = new RequestParameters<string>(exeName);
-            string baseUrl = "https://api.example/";
+            string baseUrl = Common.SetupInfo.Current.ApiUrl;
             string endpoint = "pull/record/getDownloadUrl";
             ApiHelper apiHelper = new ApiHelper(baseUrl);
             return await apiHelper.GetApiResponseAsync(endpoint, request);

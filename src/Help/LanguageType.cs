@@ -93,7 +93,7 @@ namespace AutoXSetup.Help
         /// <summary>
         /// Indonesian
         /// </summary>
-        [Language("Turkish", "id-ID")]
+        [Language("Indonesian", "id-ID")]
         Indonesian,
     }
 }

@@ -11,7 +11,6 @@ using System.Windows.Forms;
 using AutoXSetup.Accounts;
 using AutoXSetup.Common;
 using AutoXSetup.Models;
-using ClickerUpdateHelper.Updater.Helpers.Log;
 using Microsoft.VisualBasic.Devices;
 using Newtonsoft.Json;
 
