@@ -1,0 +1,60 @@
+using Newtonsoft.Json.Linq;
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+
+namespace Installer.Tests
+{
+    /// <summary>
+    /// stubs/Server on a free 127.0.0.1 port, serving a fresh temporary folder.
+    /// </summary>
+    public sealed class BackEnd : IDisposable
+    {
+        public const string Account = "{\"sign\":\"s1\",\"secret\":\"k1\",\"token\":\"t1\",\"domain\":\"DOMAIN/\"}";
+        public const string Keyword = "kw-1";
+
+        private readonly Stubs.Server server;
+
+        public BackEnd()
+        {
+            Folder = Path.Combine(Path.GetTempPath(), "backend-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Folder);
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Root = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            server = new Stubs.Server(new Uri(Root).Port, Folder);
+            server.Start();
+        }
+
+        public string Folder { get; }
+
+        public string Root { get; }
+
+        public string Url(string path)
+        {
+            return Root + "/" + path;
+        }
+
+        public void Write(string path, string content)
+        {
+            string file = Path.Combine(Folder, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, content.Replace("DOMAIN", Root));
+        }
+
+        public JObject[] Posted(string path)
+        {
+            string file = Path.Combine(Folder, path + ".log");
+            return File.Exists(file) ? File.ReadAllLines(file).Select(JObject.Parse).ToArray() : new JObject[0];
+        }
+
+        public void Dispose()
+        {
+            server.Stop();
+            Directory.Delete(Folder, true);
+        }
+    }
+}
