@@ -5,6 +5,8 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
+using System.IO;
+using System.Linq;
 
 namespace AutoXSetup.Common
 {
@@ -187,10 +189,12 @@ namespace AutoXSetup.Common
             PackageName = "win.wonderful.autoclicker";
             AppIconPath = @"/AutoXSetup;component/Images/logo.png";
             GrayUrl = "https://wallpaper.publisher.example/web/SemConfig/AutoX/AutoX-Official.json";
+            url = "https://wallpaper.publisher.example/web/SemConfig/AutoX/AutoX-Official-Account.json";
             Role_OutermostFolder = "WonderfulAutoClickerConfig";
             Role_InnerFileName = "AutoClicker-Official";
             MainProhectName = "AutoClicker.exe";
             AccountFolder = "WonderfulAutoClickerInstaller";
+            AccountFileName = Role_InnerFileName + "-Account.json";
             // Must run after Role_InnerFileName and Role_OutermostFolder are set, since the
             // derived paths are built from them; later changes to either do not update those
             // paths.
@@ -244,10 +248,33 @@ namespace AutoXSetup.Common
             //泷经灰度完整路径
             GrayRoleLocationPath = Utils.CreatUserRoleFilePath(Role_InnerFileName + ".json", Role_OutermostFolder);
 
+            //账号文件完整路径
+            AccountLocationPath = Utils.CreatUserRoleFilePath(AccountFileName, AccountFolder);
+
         }
 
+        /// <summary>
+        /// 读取与主程序共用的语言设置文件 Language.txt(两字母语言代码)；没有文件或代码不在列表中时保持当前文化
+        /// </summary>
         public void LoadChangeLanuage()
         {
+            try
+            {
+                string languagePath = Utils.CreatUserRoleFilePath("Language.txt", Role_OutermostFolder);
+                if (File.Exists(languagePath))
+                {
+                    string code = File.ReadAllText(languagePath).Trim();
+                    ArchiveLanguage language = GetLaunageChangeLocationData().FirstOrDefault(item => item.Code == code);
+                    if (language != null)
+                    {
+                        LangCode = language.Code;
+                        UICulture_Name = language.Language;
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
         }
         /// <summary>
         /// Maps two-letter codes to region codes; "zh" appears twice (zh-CN and zh-Hant), so a

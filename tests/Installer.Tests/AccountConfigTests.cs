@@ -18,6 +18,7 @@ namespace Installer.Tests
         {
             File.Delete(SetupInfo.Current.GrayRoleLocationPath);
             File.Delete(AccountConfig.locationRolePath);
+            File.Delete(SetupInfo.Current.AccountLocationPath);
             backEnd.Dispose();
         }
 
@@ -25,11 +26,7 @@ namespace Installer.Tests
         public void CompletDownConfigFileSavesAndReadsTheAccount()
         {
             backEnd.Write("account.json", BackEnd.Account);
-            SetupInfo.Current.Init(s =>
-            {
-                s.url = backEnd.Url("account.json");
-                s.AccountLocationPath = Path.Combine(backEnd.Folder, "local-account.json");
-            });
+            SetupInfo.Current.url = backEnd.Url("account.json");
 
             Assert.True(AccountConfig.CompletDownConfigFile());
             Assert.Equal("k1", SetupInfo.Current.config_dic["secret"]);
@@ -45,11 +42,7 @@ namespace Installer.Tests
         public void DownLoadAccountConfigCallsTheDelegateOnceParsed()
         {
             backEnd.Write("account.json", BackEnd.Account.Replace("t1", "t2"));
-            SetupInfo.Current.Init(s =>
-            {
-                s.url = backEnd.Url("account.json");
-                s.AccountLocationPath = Path.Combine(backEnd.Folder, "local-account.json");
-            });
+            SetupInfo.Current.url = backEnd.Url("account.json");
             string tokenSeen = null;
 
             new AccountConfig { SureDelegate = () => tokenSeen = SetupInfo.Current.config_token }.DownLoadAccountConfig();

@@ -1,9 +1,12 @@
+using AutoXSetup.Common;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 
 namespace Installer.Tests
 {
@@ -49,6 +52,38 @@ namespace Installer.Tests
         {
             string file = Path.Combine(Folder, path + ".log");
             return File.Exists(file) ? File.ReadAllLines(file).Select(JObject.Parse).ToArray() : new JObject[0];
+        }
+
+        /// <summary>
+        /// The name AdsHelper looks up: this process's file name.
+        /// </summary>
+        public static string ExeName
+        {
+            get { return Path.GetFileName(Process.GetCurrentProcess().MainModule.FileName); }
+        }
+
+        /// <summary>
+        /// Deletes AdsHelper's saved advertisement and returns the path it saves it to.
+        /// </summary>
+        public static string ClearAdvertisement()
+        {
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), SetupInfo.Current.AccountFolder);
+            string cache = Path.Combine(folder, ExeName + ".json");
+            File.Delete(cache);
+            File.Delete(Path.Combine(folder, "AutoClicker_Advertisement.txt"));
+            return cache;
+        }
+
+        /// <summary>
+        /// For work started by async void methods: waits up to 10 s for the condition.
+        /// </summary>
+        public static bool WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
+            {
+                Thread.Sleep(100);
+            }
+            return condition();
         }
 
         public void Dispose()

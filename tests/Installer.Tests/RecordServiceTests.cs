@@ -1,11 +1,11 @@
 using AutoXSetup.Common;
 using AutoXSetup.Help;
+using AutoXSetup.Models;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
-using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -54,33 +54,24 @@ namespace Installer.Tests
         [Fact]
         public void AdvertisementIsFetchedOnceThenServedFromItsFile()
         {
-            string exeName = Path.GetFileName(Process.GetCurrentProcess().MainModule.FileName);
-            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), SetupInfo.Current.AccountFolder);
-            string cache = Path.Combine(folder, exeName + ".json");
-            File.Delete(cache);
-            File.Delete(Path.Combine(folder, "AutoClicker_Advertisement.txt"));
-            backEnd.Write("pull/record/getSemInfo/" + exeName + ".json", "{\"keywordId\":\"" + BackEnd.Keyword + "\",\"groupid\":\"g-1\"}");
-            SetupInfo.Current.Platform = AutoXSetup.Models.PublishPlatform.Official;
+            string cache = BackEnd.ClearAdvertisement();
+            string record = "pull/record/getSemInfo/" + BackEnd.ExeName + ".json";
+            backEnd.Write(record, "{\"keywordId\":\"" + BackEnd.Keyword + "\",\"groupid\":\"g-1\"}");
+            SetupInfo.Current.Platform = PublishPlatform.Official;
 
             Assert.Equal(BackEnd.Keyword, FetchAdvertisement(cache)["keywordId"]);
             Assert.False(string.IsNullOrEmpty(SendNetPowerTools.SemDic["fName"] as string));
 
-            File.Delete(Path.Combine(backEnd.Folder, "pull/record/getSemInfo/" + exeName + ".json"));
+            File.Delete(Path.Combine(backEnd.Folder, record));
             Assert.Equal("g-1", FetchAdvertisement(cache)["groupid"]);
             File.Delete(cache);
         }
 
-        /// <summary>
-        /// The method is async void: waits until SemDic is filled and the cache file is written.
-        /// </summary>
         private static Dictionary<string, object> FetchAdvertisement(string cache)
         {
             SendNetPowerTools.SemDic = new Dictionary<string, object>();
             AdsHelper.GetAdvertisementByFileNameAsync();
-            for (int i = 0; i < 100 && !(SendNetPowerTools.SemDic.ContainsKey("keywordId") && File.Exists(cache)); i++)
-            {
-                Thread.Sleep(100);
-            }
+            BackEnd.WaitFor(() => SendNetPowerTools.SemDic.ContainsKey("keywordId") && File.Exists(cache));
             return SendNetPowerTools.SemDic;
         }
     }
