@@ -78,10 +78,7 @@ namespace Stubs
                 {
                     body = reader.ReadToEnd().Replace("\r", "").Replace("\n", "");
                 }
-                lock (folder)
-                {
-                    File.AppendAllText(path + ".log", body + "\n", new UTF8Encoding(false));
-                }
+                File.AppendAllText(path + ".log", body + "\n", new UTF8Encoding(false));
                 return;
             }
             string name = request.QueryString["getParam"];

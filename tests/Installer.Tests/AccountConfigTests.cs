@@ -16,9 +16,7 @@ namespace Installer.Tests
 
         public void Dispose()
         {
-            File.Delete(SetupInfo.Current.GrayRoleLocationPath);
-            File.Delete(AccountConfig.locationRolePath);
-            File.Delete(SetupInfo.Current.AccountLocationPath);
+            BackEnd.ClearSavedConfig();
             backEnd.Dispose();
         }
 
@@ -53,8 +51,7 @@ namespace Installer.Tests
         [Fact]
         public void DownLoadAppConfigFetchesOnceThenReusesTheSavedRole()
         {
-            File.Delete(SetupInfo.Current.GrayRoleLocationPath);
-            File.Delete(AccountConfig.locationRolePath);
+            BackEnd.ClearSavedConfig();
             backEnd.Write("rollout.json", Rollout);
             SetupInfo.Current.GrayUrl = backEnd.Url("rollout.json");
 

@@ -1,3 +1,4 @@
+using AutoXSetup.Accounts;
 using AutoXSetup.Common;
 using Newtonsoft.Json.Linq;
 using System;
@@ -60,6 +61,16 @@ namespace Installer.Tests
         public static string ExeName
         {
             get { return Path.GetFileName(Process.GetCurrentProcess().MainModule.FileName); }
+        }
+
+        /// <summary>
+        /// Deletes the rollout, role and account files the installer saves.
+        /// </summary>
+        public static void ClearSavedConfig()
+        {
+            File.Delete(SetupInfo.Current.GrayRoleLocationPath);
+            File.Delete(AccountConfig.locationRolePath);
+            File.Delete(SetupInfo.Current.AccountLocationPath);
         }
 
         /// <summary>

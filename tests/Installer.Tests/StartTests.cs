@@ -1,4 +1,3 @@
-using AutoXSetup.Accounts;
 using AutoXSetup.Common;
 using AutoXSetup.Help;
 using AutoXSetup.Until;
@@ -16,18 +15,15 @@ namespace Installer.Tests
 
         public void Dispose()
         {
-            File.Delete(SetupInfo.Current.GrayRoleLocationPath);
-            File.Delete(AccountConfig.locationRolePath);
-            File.Delete(SetupInfo.Current.AccountLocationPath);
-            File.Delete(BackEnd.ClearAdvertisement());
+            BackEnd.ClearSavedConfig();
+            BackEnd.ClearAdvertisement();
             backEnd.Dispose();
         }
 
         [Fact]
         public void PrepareReadsBothFilesThenReportsAndFetchesTheAdvertisement()
         {
-            File.Delete(SetupInfo.Current.GrayRoleLocationPath);
-            File.Delete(AccountConfig.locationRolePath);
+            BackEnd.ClearSavedConfig();
             string cache = BackEnd.ClearAdvertisement();
             backEnd.Write("account.json", BackEnd.Account);
             backEnd.Write("rollout.json", "{\"config\":{\"isOpen\":true,\"ab_config\":[{\"a\":\"1\"}]," +
