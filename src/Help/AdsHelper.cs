@@ -157,8 +157,8 @@ namespace AutoXSetup.Help
         }
 
         /// <summary>
-        /// async void: the caller cannot await this, and an exception on the non-official path
-        /// after an await is raised on the synchronization context, not returned.
+        /// async void: the caller cannot await this, so every path catches its own failures and
+        /// reports them as AdvertisementSaveFail.
         /// </summary>
         public static async void GetAdvertisementByFileNameAsync()
         {
@@ -167,73 +167,85 @@ namespace AutoXSetup.Help
                 await GetOfficialAdvertisementByFileNameAsync();
                 return;
             }
-            // 获取当前程序的全名
-            string fullPath = Process.GetCurrentProcess().MainModule.FileName;
+            try
+            {
+                // 获取当前程序的全名
+                string fullPath = Process.GetCurrentProcess().MainModule.FileName;
 
-            // 获取当前程序的名称
-            string fileName = Path.GetFileName(fullPath);
-            string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), SetupInfo.Current.AccountFolder);
-            // 判断文件夹是否存在
-            if (!Directory.Exists(directory))
-            {
-                // 创建文件夹
-                Directory.CreateDirectory(directory);
-            }
-            //判断广告信息txt文件是否存在
-            string txtFilePath = Path.Combine(directory, ZipAdvertisement + ".txt");
-            if (!File.Exists(txtFilePath))
-            {
-                File.WriteAllText(txtFilePath, fileName, Encoding.UTF8);
-            }
-            else
-            {
-                // Not trimmed here, unlike the official path, so a trailing newline in the file
-                // yields a file name that never matches.
-                string zipAdName = File.ReadAllText(txtFilePath);
-                //txt文件存在，就判断信息Json文件是否存在
-                if (File.Exists(Path.Combine(directory, zipAdName + ".json")))
+                // 获取当前程序的名称
+                string fileName = Path.GetFileName(fullPath);
+                string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), SetupInfo.Current.AccountFolder);
+                // 判断文件夹是否存在
+                if (!Directory.Exists(directory))
                 {
-                    zipAdvertisementDataFilePath = Path.Combine(directory, zipAdName + ".json"); //存在就返回
-                    // A JSON file containing only "null" sets SemDic to null.
-                    SendNetPowerTools.SemDic = JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(zipAdvertisementDataFilePath));
-                    return;
+                    // 创建文件夹
+                    Directory.CreateDirectory(directory);
+                }
+                //判断广告信息txt文件是否存在
+                string txtFilePath = Path.Combine(directory, ZipAdvertisement + ".txt");
+                if (!File.Exists(txtFilePath))
+                {
+                    File.WriteAllText(txtFilePath, fileName, Encoding.UTF8);
                 }
                 else
                 {
-                    //txt文件存在，json文件不存在，就更新信息，重新写入txt文件
-                    File.WriteAllText(txtFilePath, fileName, Encoding.UTF8);
+                    // Not trimmed here, unlike the official path, so a trailing newline in the file
+                    // yields a file name that never matches.
+                    string zipAdName = File.ReadAllText(txtFilePath);
+                    //txt文件存在，就判断信息Json文件是否存在
+                    if (File.Exists(Path.Combine(directory, zipAdName + ".json")))
+                    {
+                        zipAdvertisementDataFilePath = Path.Combine(directory, zipAdName + ".json"); //存在就返回
+                        // A JSON file containing only "null" sets SemDic to null.
+                        SendNetPowerTools.SemDic = JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(zipAdvertisementDataFilePath));
+                        return;
+                    }
+                    else
+                    {
+                        //txt文件存在，json文件不存在，就更新信息，重新写入txt文件
+                        File.WriteAllText(txtFilePath, fileName, Encoding.UTF8);
+                    }
+                }
+                zipAdvertisementDataFilePath = Path.Combine(directory, fileName + ".json");
+
+                //再判断广告信息json文件是否存在
+                if (!File.Exists(zipAdvertisementDataFilePath))
+                {
+                    //拿Pull获取SEM信息
+                    Dictionary<string, object> data = new Dictionary<string, object>();
+                    // The assignment happens inside the task, so data must be read only after the
+                    // await, as it is below.
+                    await Task.Run(() =>
+                    {
+                        data = PostClient.GetSEMInfoGoogleAds(fileName, 3);
+                    });
+                    // On an empty or failed fetch nothing is written, so the next run fetches again.
+                    if (data != null && data.Count > 0)
+                    {
+                        string adInfo = JsonConvert.SerializeObject(data, Newtonsoft.Json.Formatting.Indented);
+                        File.WriteAllText(zipAdvertisementDataFilePath, adInfo);//保存广告信息
+                        try
+                        {
+                            // Reads back the file just written rather than using data directly. A
+                            // parse failure here is reported without a message.
+                            SendNetPowerTools.SemDic = JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(zipAdvertisementDataFilePath));//放入全局
+                            SendNetPowerTools.TrackInstallerCheck("AdvertisementSaveSucess","succ");
+                        }
+                        catch (Exception ex)
+                        {
+                            SendNetPowerTools.TrackInstallerCheck("AdvertisementSaveFail", "");
+                        }
+                    }
+                }
+                else
+                {
+                    // 本程序的广告信息json文件已存在，直接放入全局
+                    SendNetPowerTools.SemDic = JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(zipAdvertisementDataFilePath));
                 }
             }
-            zipAdvertisementDataFilePath = Path.Combine(directory, fileName + ".json");
-
-            //再判断广告信息json文件是否存在
-            if (!File.Exists(zipAdvertisementDataFilePath))
+            catch (Exception ex)
             {
-                //拿Pull获取SEM信息
-                Dictionary<string, object> data = new Dictionary<string, object>();
-                // The assignment happens inside the task, so data must be read only after the
-                // await, as it is below.
-                await Task.Run(() =>
-                {
-                    data = PostClient.GetSEMInfoGoogleAds(fileName, 3);
-                });
-                // On an empty or failed fetch nothing is written, so the next run fetches again.
-                if (data != null && data.Count > 0)
-                {
-                    string adInfo = JsonConvert.SerializeObject(data, Newtonsoft.Json.Formatting.Indented);
-                    File.WriteAllText(zipAdvertisementDataFilePath, adInfo);//保存广告信息
-                    try
-                    {
-                        // Reads back the file just written rather than using data directly. A
-                        // parse failure here is reported without a message.
-                        SendNetPowerTools.SemDic = JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(zipAdvertisementDataFilePath));//放入全局
-                        SendNetPowerTools.TrackInstallerCheck("AdvertisementSaveSucess","succ");
-                    }
-                    catch (Exception ex)
-                    {
-                        SendNetPowerTools.TrackInstallerCheck("AdvertisementSaveFail", "");
-                    }
-                }
+                SendNetPowerTools.TrackInstallerCheck("AdvertisementSaveFail", ex.Message);
             }
         }
     }

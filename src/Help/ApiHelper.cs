@@ -25,8 +25,8 @@ namespace AutoXSetup.Help
         }
 
        /// <summary>
-       /// Throws HttpRequestException on a non-success status or a network error. The rethrow keeps
-       /// only the message, not the inner exception.
+       /// Throws HttpRequestException on a non-success status, a network error or a timeout. The
+       /// rethrow keeps only the message, not the inner exception.
        /// </summary>
        public async Task<string> GetApiResponseAsync(string endpoint, object parameters)
         {
@@ -51,7 +51,7 @@ namespace AutoXSetup.Help
                     }
                 }
             }
-            catch (HttpRequestException ex)
+            catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
             {
                 // 异常处理（网络错误、超时等）
                 throw new HttpRequestException("HTTP请求异常: " + ex.Message);

@@ -220,35 +220,34 @@ namespace AutoXSetup.Help
                         {
                             dictionary.Add("kid", ClipStringToShort(kid));
                         }
-                        // These lookups are case-sensitive, unlike the kid lookup. Add would throw
-                        // if the key already existed, and the outer catch would then end the merge
-                        // partway through.
-                        if (SendNetPowerTools.SemDic.ContainsKey("groupid"))
+                        // These lookups are case-sensitive, unlike the kid lookup. A key already
+                        // merged by an earlier call is kept.
+                        if (SendNetPowerTools.SemDic.ContainsKey("groupid") && !dictionary.ContainsKey("groupid"))
                         {
                             dictionary.Add("groupid", ClipStringToShort(SendNetPowerTools.SemDic["groupid"]));
                         }
-                        if (SendNetPowerTools.SemDic.ContainsKey("planid"))
+                        if (SendNetPowerTools.SemDic.ContainsKey("planid") && !dictionary.ContainsKey("planid"))
                         {
                             dictionary.Add("planid", ClipStringToShort(SendNetPowerTools.SemDic["planid"]));
                         }
-                        if (SendNetPowerTools.SemDic.ContainsKey("keywordid"))
+                        if (SendNetPowerTools.SemDic.ContainsKey("keywordid") && !dictionary.ContainsKey("keywordid"))
                         {
                             dictionary.Add("keywordid", ClipStringToShort(SendNetPowerTools.SemDic["keywordid"]));
                         }
-                        if (SendNetPowerTools.SemDic.ContainsKey("y_adid"))
+                        if (SendNetPowerTools.SemDic.ContainsKey("y_adid") && !dictionary.ContainsKey("y_adid"))
                         {
                             dictionary.Add("y_adid", ClipStringToShort(SendNetPowerTools.SemDic["y_adid"]));
                         }
-                        if (SendNetPowerTools.SemDic.ContainsKey("yclid"))
+                        if (SendNetPowerTools.SemDic.ContainsKey("yclid") && !dictionary.ContainsKey("yclid"))
                         {
                             dictionary.Add("yclid", ClipStringToShort(SendNetPowerTools.SemDic["yclid"]));
                         }
                         if (SendNetPowerTools.SemDic.ContainsKey("fName"))
                         {
-                            // On the official platform, an "fName" already set by
-                            // AddOfficialFileNameToUserInfo takes precedence over the SemDic
-                            // value.
-                            if (SetupInfo.Current.Platform != PublishPlatform.Official || !dictionary.ContainsKey("fName"))
+                            // An "fName" already present, such as one set by
+                            // AddOfficialFileNameToUserInfo on the official platform, takes
+                            // precedence over the SemDic value.
+                            if (!dictionary.ContainsKey("fName"))
                             {
                                 dictionary.Add("fName", ClipStringToShort(SendNetPowerTools.SemDic["fName"]));
                             }

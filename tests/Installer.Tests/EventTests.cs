@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Reflection;
 using Xunit;
 
 namespace Installer.Tests
@@ -45,6 +46,21 @@ namespace Installer.Tests
             Assert.Equal(BackEnd.Keyword, (string)posted["u"]["kid"]);
             Assert.Equal("Setup_ad.exe", (string)posted["u"]["fName"]);
             Assert.Equal(LocalInfoReader.Instance.MACAddress, (string)posted["d"]["d"]);
+
+            // Attribution with no keyword key is merged again on each event; the role set after
+            // the first event still reaches the next one.
+            typeof(AnalysisData).GetField("StanderData", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            SendNetPowerTools.SemDic = new Dictionary<string, object> { { "groupid", "g-3" } };
+            string role = SetupInfo.Current.DownloadCdnRole;
+            SetupInfo.Current.DownloadCdnRole = "";
+            SendNetPowerTools.TrackInstallerBegin();
+            SetupInfo.Current.DownloadCdnRole = "b";
+            SendNetPowerTools.TrackInstallerBegin();
+            SetupInfo.Current.DownloadCdnRole = role;
+
+            JToken user = backEnd.Posted("event").Last()["u"];
+            Assert.Equal("g-3", (string)user["groupid"]);
+            Assert.Equal("b", (string)user["host_ab"]);
         }
 
         [Fact]

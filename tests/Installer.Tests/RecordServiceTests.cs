@@ -5,7 +5,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -49,6 +53,16 @@ namespace Installer.Tests
 
             Assert.Contains("(2)", error.Message);
             Assert.True(watch.Elapsed >= TimeSpan.FromSeconds(3.9));
+
+            // A request that outlives the client's timeout is retried like any other failure.
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            var apiHelper = new ApiHelper("http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port);
+            ((HttpClient)typeof(ApiHelper).GetField("_httpClient", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(apiHelper)).Timeout = TimeSpan.FromMilliseconds(300);
+            error = await Assert.ThrowsAsync<HttpRequestException>(() =>
+                apiHelper.RetryHttpGetAsync("pull/record/getDownloadUrl", new RequestParameters<string>("none.exe"), 1));
+            silent.Stop();
+            Assert.Contains("(1)", error.Message);
         }
 
         [Fact]
@@ -65,6 +79,52 @@ namespace Installer.Tests
             File.Delete(Path.Combine(backEnd.Folder, record));
             Assert.Equal("g-1", FetchAdvertisement(cache)["groupid"]);
             File.Delete(cache);
+
+            // Elsewhere a cache that cannot be read is reported, not raised from the async void method.
+            string corrupt = Path.Combine(Path.GetDirectoryName(cache), "Setup_corrupt.exe.json");
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(cache), "AutoClicker_Advertisement.txt"), "Setup_corrupt.exe");
+            File.WriteAllText(corrupt, "{\"keywordId\":");
+            SetupInfo.Current.Init(s =>
+            {
+                s.Platform = PublishPlatform.CNET;
+                s.config_domain = backEnd.Root;
+            });
+            var context = new RecordingContext();
+            SynchronizationContext previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(context);
+            try
+            {
+                AdsHelper.GetAdvertisementByFileNameAsync();
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+                SetupInfo.Current.Platform = PublishPlatform.Official;
+                File.Delete(corrupt);
+                BackEnd.ClearAdvertisement();
+            }
+            Assert.Null(context.Raised);
+            Assert.Contains(backEnd.Posted("event"), e => (string)e["ep"]["state"] == "AdvertisementSaveFail");
+        }
+
+        /// <summary>
+        /// Keeps what an async void method raises on its context.
+        /// </summary>
+        private sealed class RecordingContext : SynchronizationContext
+        {
+            public Exception Raised { get; private set; }
+
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                try
+                {
+                    callback(state);
+                }
+                catch (Exception e)
+                {
+                    Raised = e;
+                }
+            }
         }
 
         private static Dictionary<string, object> FetchAdvertisement(string cache)
