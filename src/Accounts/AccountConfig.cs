@@ -54,10 +54,10 @@ namespace AutoXSetup.Accounts
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 //获取服务器模拟响应对象
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 long totalBytes = response.ContentLength;
-                Stream st = response.GetResponseStream();   //获取数据流
-                Stream so = new FileStream(locationPath, FileMode.Create);   //构造一个文件流
+                using Stream st = response.GetResponseStream();   //获取数据流
+                using Stream so = new FileStream(locationPath, FileMode.Create);   //构造一个文件流
                 long totalDownloadedByte = 0;
                 // Copies in 2 KB chunks until Read returns 0; the byte total is counted but not
                 // used.
@@ -158,11 +158,11 @@ namespace AutoXSetup.Accounts
                 {
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create(SetupInfo.Current.GrayUrl);
                     //获取服务器模拟响应对象
-                    HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                    using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                     long totalBytes = response.ContentLength;
-                    Stream st = response.GetResponseStream();   //获取数据流
+                    using Stream st = response.GetResponseStream();   //获取数据流
                     // The rollout JSON is written in full before it is parsed.
-                    Stream so = new FileStream(SetupInfo.Current.GrayRoleLocationPath, FileMode.Create);   //构造一个文件流
+                    using Stream so = new FileStream(SetupInfo.Current.GrayRoleLocationPath, FileMode.Create);   //构造一个文件流
                     long totalDownloadedByte = 0;
                     byte[] by = new byte[2048];
                     int osize = st.Read(by, 0, (int)by.Length);
@@ -206,12 +206,12 @@ namespace AutoXSetup.Accounts
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(SetupInfo.Current.url);
                 //获取服务器模拟响应对象
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 long totalBytes = response.ContentLength;
-                Stream st = response.GetResponseStream();   //获取数据流
+                using Stream st = response.GetResponseStream();   //获取数据流
                 // FileMode.Create truncates an existing account file, so a failed download can
                 // leave a partial file behind.
-                Stream so = new FileStream(SetupInfo.Current.AccountLocationPath, FileMode.Create);   //构造一个文件流
+                using Stream so = new FileStream(SetupInfo.Current.AccountLocationPath, FileMode.Create);   //构造一个文件流
                 long totalDownloadedByte = 0;
                 byte[] by = new byte[2048];
                 int osize = st.Read(by, 0, (int)by.Length);

@@ -499,12 +499,20 @@ namespace AutoXSetup.Help
                         string text = reader.ReadToEnd();
                         var serializer = new JavaScriptSerializer();
                         var dict = serializer.Deserialize<Dictionary<string, object>>(text);
-                        country = GetFirstValue(dict, "country", "countryCode", "country_code", "country_code2", "c");
-                        isp = GetFirstValue(dict, "isp", "org", "organization", "asn_org", "as_name", "as");
-                        // Stops at the first service that returns either value; otherwise moves to
-                        // the next, and a later service overwrites both fields.
-                        if (!string.IsNullOrEmpty(country) || !string.IsNullOrEmpty(isp))
+                        string foundCountry = GetFirstValue(dict, "country", "countryCode", "country_code", "country_code2", "c");
+                        string foundIsp = GetFirstValue(dict, "isp", "org", "organization", "asn_org", "as_name", "as");
+                        // Stops at the first service that returns either value and writes both
+                        // fields together under the lock; a reply with neither leaves them as they
+                        // are, so it cannot blank what the other lookup found.
+                        if (!string.IsNullOrEmpty(foundCountry) || !string.IsNullOrEmpty(foundIsp))
+                        {
+                            lock (GeoLock)
+                            {
+                                country = foundCountry;
+                                isp = foundIsp;
+                            }
                             break;
+                        }
                     }
                 }
                 catch

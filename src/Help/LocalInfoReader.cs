@@ -149,16 +149,16 @@ namespace AutoXSetup.Help
                 : "Select " + wmiObjProperty + " FROM " + wmiObjName + " where " + condition;
             try
             {
-                ManagementObjectSearcher info = new ManagementObjectSearcher(wmiScope, wmiQurey);
-                ManagementObjectCollection infos = info.Get();
+                using ManagementObjectSearcher info = new ManagementObjectSearcher(wmiScope, wmiQurey);
+                using ManagementObjectCollection infos = info.Get();
                 T ptr = default(T);
                 foreach (ManagementObject Info in infos)
                 {
                     var obj = Info[wmiObjProperty];
+                    Info.Dispose();
                     if (obj != null)
                     {
                         ptr = (T)obj;
-                        Info.Dispose();
                         return ptr;
                     }
                 }
@@ -262,8 +262,9 @@ namespace AutoXSetup.Help
         {
             try
             {
-                ManagementClass mc = new ManagementClass("Win32_Processor");
-                foreach (ManagementObject mo in mc.GetInstances())
+                using ManagementClass mc = new ManagementClass("Win32_Processor");
+                using ManagementObjectCollection instances = mc.GetInstances();
+                foreach (ManagementObject mo in instances)
                 {
                     // Returns the first processor's id; a null ProcessorId throws and yields an
                     // empty string.
@@ -361,8 +362,8 @@ namespace AutoXSetup.Help
                             // Compares the first three bytes, e.g. "00:0C:29:AA:BB:CC" becomes
                             // "000C29".
                             var virtualMacStr = text.Replace(":", "").Substring(0, 6);
-                            // The match is case-sensitive against the mixed-case list.
-                            if (virtualMacList.Contains(virtualMacStr))
+                            // The match ignores case, since the list mixes upper and lower case.
+                            if (virtualMacList.Contains(virtualMacStr, StringComparer.OrdinalIgnoreCase))
                             {
                                 text = string.Empty;
                                 continue;

@@ -45,7 +45,7 @@ namespace AutoXSetup.Help
                 {
                     var semDictionary = new Dictionary<string, object>();
                     semDictionary.Add("state", "运行主项目崩溃");
-                    if (!string.IsNullOrEmpty(savePath))
+                    if (!string.IsNullOrEmpty(ex.Message))
                     {
                         semDictionary.Add("failReason", AnalysisData.ClipStringToShort(ex.Message));
                     }

@@ -39,7 +39,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementClass
+    public class ManagementClass : IDisposable
     {
         public ManagementClass(string path)
         {
@@ -49,13 +49,21 @@ namespace System.Management
         {
             return new ManagementObjectCollection();
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         public IEnumerator GetEnumerator()
         {
             return new ManagementObject[0].GetEnumerator();
+        }
+
+        public void Dispose()
+        {
         }
     }
 

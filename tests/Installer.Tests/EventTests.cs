@@ -96,7 +96,7 @@ namespace Installer.Tests
             string expected = NetworkInterface.GetAllNetworkInterfaces()
                 .Where(ni => ni.OperationalStatus == OperationalStatus.Up)
                 .Select(ni => BitConverter.ToString(ni.GetPhysicalAddress().GetAddressBytes()).Replace("-", ":"))
-                .FirstOrDefault(mac => mac.Length > 0 && !virtualPrefixes.Contains(mac.Replace(":", "").Substring(0, 6))) ?? "";
+                .FirstOrDefault(mac => mac.Length > 0 && !virtualPrefixes.Contains(mac.Replace(":", "").Substring(0, 6), StringComparer.OrdinalIgnoreCase)) ?? "";
 
             Assert.Equal(expected, LocalInfoReader.Instance.MACAddress);
             Assert.Equal(TimeZoneInfo.Local.BaseUtcOffset.ToString(), LocalInfoReader.Instance.TimeZone);
