@@ -214,7 +214,8 @@ namespace AutoXSetup.Help
             {
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(new SelectQuery("select * from Win32_ComputerSystemProduct")))
                 {
-                    foreach (ManagementObject mo in searcher.Get())
+                    using ManagementObjectCollection products = searcher.Get();
+                    foreach (ManagementObject mo in products)
                     {
 
                         using (mo)
@@ -381,7 +382,8 @@ namespace AutoXSetup.Help
                     // Falls back to the product UUID when no usable MAC was found.
                     using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(new SelectQuery("select * from Win32_ComputerSystemProduct")))
                     {
-                        foreach (ManagementObject mo in searcher.Get())
+                        using ManagementObjectCollection products = searcher.Get();
+                        foreach (ManagementObject mo in products)
                         {
 
                             using (mo)
