@@ -14,12 +14,12 @@ namespace AutoXSetup
             InitializeComponent();
 
             // 啟動時首先讀取語系設定檔
-            Common.SetupInfo.Current.LoadChangeLanuage();
+            Common.SetupInfo.Current.LoadChangeLanguage();
 
             // 將當前語系資訊傳遞至 SettingService
             Help.SettingService.Instance.LangCode = Common.SetupInfo.Current.LangCode;
             // Both values are copied once at construction, so SettingService keeps this language
-            // unless it is set again; calling LoadChangeLanuage later does not update it.
+            // unless it is set again; calling LoadChangeLanguage later does not update it.
             Help.SettingService.Instance.Language = Common.SetupInfo.Current.UICulture_Name;
         }
 

@@ -33,7 +33,7 @@ namespace AutoXSetup.Accounts
         public static string SaveRoleFileName = SetupInfo.Current.GrayRoleFileName ?? "";
 
         //灰度版本化文件路径
-        public static string locationRolePath = Utils.CreatUserRoleFilePath(SaveRoleFileName, SetupInfo.Current.Role_OutermostFolder);
+        public static string locationRolePath = Utils.CreateUserRoleFilePath(SaveRoleFileName, SetupInfo.Current.Role_OutermostFolder);
 
         #endregion
 
@@ -199,7 +199,7 @@ namespace AutoXSetup.Accounts
         /// 下载准备好之后，账户文件信息写进本地化后，真实读出
         /// </summary>
         /// <returns></returns>
-        public static bool CompletDownConfigFile()
+        public static bool CompleteDownConfigFile()
         {
             //下载服务器账号配置文件到本地
             try

@@ -191,7 +191,7 @@ namespace AutoXSetup.Accounts
                                 var rule1 = rule0.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.ToString());
                                 abConfig.Add(rule1);
                             }
-                            versionRole = configeRoluTraffic(abConfig, true);
+                            versionRole = ConfigRoleTraffic(abConfig, true);
                         }
                         else
                         {
@@ -219,7 +219,7 @@ namespace AutoXSetup.Accounts
         /// the first and 30–99 the second. An empty list, a zero total or any exception returns
         /// "a". A negative total makes Random.Next throw, which also yields "a".
         /// </summary>
-        public static string configeRoluTraffic(List<Dictionary<string,string>> ab_config,bool isDownLinkRule = false)
+        public static string ConfigRoleTraffic(List<Dictionary<string,string>> ab_config,bool isDownLinkRule = false)
         {
             var configerStr ="a";
             try

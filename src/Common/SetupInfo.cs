@@ -17,8 +17,8 @@ namespace AutoXSetup.Common
     {
         #region 普通属性
         public string PackageName { set; get; } = "win.wonderful.autoclicker";
-        public string SetupIndetifity { get; set; } = "Hai";
-        public string MainProhectName { get; set; } = "AutoClicker.exe";
+        public string SetupIdentity { get; set; } = "Hai";
+        public string MainProjectName { get; set; } = "AutoClicker.exe";
         public string AppRegPath { get; set; } = "HKEY_CURRENT_USER\\Software\\Wonderful\\WonderfulAutoClicker";
 
         private string _appName;
@@ -192,7 +192,7 @@ namespace AutoXSetup.Common
             url = "https://wallpaper.publisher.example/web/SemConfig/AutoX/AutoX-Official-Account.json";
             Role_OutermostFolder = "WonderfulAutoClickerConfig";
             Role_InnerFileName = "AutoClicker-Official";
-            MainProhectName = "AutoClicker.exe";
+            MainProjectName = "AutoClicker.exe";
             AccountFolder = "WonderfulAutoClickerInstaller";
             AccountFileName = Role_InnerFileName + "-Account.json";
             // Must run after Role_InnerFileName and Role_OutermostFolder are set, since the
@@ -246,25 +246,25 @@ namespace AutoXSetup.Common
             GrayRoleFileName = Role_InnerFileName + ".txt";
 
             //泷经灰度完整路径
-            GrayRoleLocationPath = Utils.CreatUserRoleFilePath(Role_InnerFileName + ".json", Role_OutermostFolder);
+            GrayRoleLocationPath = Utils.CreateUserRoleFilePath(Role_InnerFileName + ".json", Role_OutermostFolder);
 
             //账号文件完整路径
-            AccountLocationPath = Utils.CreatUserRoleFilePath(AccountFileName, AccountFolder);
+            AccountLocationPath = Utils.CreateUserRoleFilePath(AccountFileName, AccountFolder);
 
         }
 
         /// <summary>
         /// 读取与主程序共用的语言设置文件 Language.txt(两字母语言代码)；没有文件或代码不在列表中时保持当前文化
         /// </summary>
-        public void LoadChangeLanuage()
+        public void LoadChangeLanguage()
         {
             try
             {
-                string languagePath = Utils.CreatUserRoleFilePath("Language.txt", Role_OutermostFolder);
+                string languagePath = Utils.CreateUserRoleFilePath("Language.txt", Role_OutermostFolder);
                 if (File.Exists(languagePath))
                 {
                     string code = File.ReadAllText(languagePath).Trim();
-                    ArchiveLanguage language = GetLaunageChangeLocationData().FirstOrDefault(item => item.Code == code);
+                    ArchiveLanguage language = GetLanguageChangeLocationData().FirstOrDefault(item => item.Code == code);
                     if (language != null)
                     {
                         LangCode = language.Code;
@@ -280,7 +280,7 @@ namespace AutoXSetup.Common
         /// Maps two-letter codes to region codes; "zh" appears twice (zh-CN and zh-Hant), so a
         /// lookup by Code alone returns whichever entry it finds first.
         /// </summary>
-        public List<ArchiveLanguage> GetLaunageChangeLocationData()
+        public List<ArchiveLanguage> GetLanguageChangeLocationData()
         {
 
             return new List<ArchiveLanguage>

@@ -235,7 +235,7 @@ namespace AutoXSetup.Help
         {
             try
             {
-                string filepath = Utils.CreatUserRoleFilePath("calrefen_download_event.txt", SetupInfo.Current.Role_OutermostFolder);
+                string filepath = Utils.CreateUserRoleFilePath("calrefen_download_event.txt", SetupInfo.Current.Role_OutermostFolder);
                 string content = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff}\tstatue={1}\tFionMsg={2}", DateTime.Now, statue, fionMsg);
                 System.IO.File.AppendAllText(filepath, content + Environment.NewLine, System.Text.Encoding.UTF8);
             }

@@ -12,7 +12,7 @@ namespace AutoXSetup.Help
         /// Region variant used for each language; a language code is mapped to the first entry
         /// whose prefix matches.
         /// </summary>
-        public static List<string> InneterLanguagesList = new List<string>() { "vi-VN", "tr-TR", "th-TH", "ru-RU", "pt-PT", "ko-KR", "ja-JP", "it-IT", "id-ID", "hi-IN", "fr-FR", "es-ES", "en-US", "de-DE", "bn-BD", "ar-SA" };
+        public static List<string> InnerLanguagesList = new List<string>() { "vi-VN", "tr-TR", "th-TH", "ru-RU", "pt-PT", "ko-KR", "ja-JP", "it-IT", "id-ID", "hi-IN", "fr-FR", "es-ES", "en-US", "de-DE", "bn-BD", "ar-SA" };
         /// <summary>
         /// Loads the whole resource dictionary on every call and returns an empty string when the
         /// key is missing.
@@ -67,7 +67,7 @@ namespace AutoXSetup.Help
                     {
                         // Matches on the part before the first '-', e.g. "pt" gives "pt-PT" and
                         // "xx" falls back to "en-US".
-                        string lang_name = InneterLanguagesList.FirstOrDefault(code => code.Split('-')[0] == langCode);
+                        string lang_name = InnerLanguagesList.FirstOrDefault(code => code.Split('-')[0] == langCode);
                         if (lang_name == null)
                         {
                             return "en-US";

@@ -145,11 +145,11 @@ namespace AutoXSetup.Help
         /// </summary>
         private T ReadByWMI<T>(string wmiScope, string wmiObjName, string wmiObjProperty, string condition = null)
         {
-            string wmiQurey = string.IsNullOrWhiteSpace(condition) ? "Select " + wmiObjProperty + " FROM " + wmiObjName
+            string wmiQuery = string.IsNullOrWhiteSpace(condition) ? "Select " + wmiObjProperty + " FROM " + wmiObjName
                 : "Select " + wmiObjProperty + " FROM " + wmiObjName + " where " + condition;
             try
             {
-                using ManagementObjectSearcher info = new ManagementObjectSearcher(wmiScope, wmiQurey);
+                using ManagementObjectSearcher info = new ManagementObjectSearcher(wmiScope, wmiQuery);
                 using ManagementObjectCollection infos = info.Get();
                 T ptr = default(T);
                 foreach (ManagementObject Info in infos)
@@ -189,8 +189,8 @@ namespace AutoXSetup.Help
             // Win32_DesktopMonitor may report no size; the default 0 then becomes the screen size.
             var height = this.ReadByWMI<UInt32>("root\\cimv2", "Win32_DesktopMonitor", "ScreenHeight", null);
             var width = this.ReadByWMI<UInt32>("root\\cimv2", "Win32_DesktopMonitor", "ScreenWidth", null);
-            var lanuageLCID = CultureInfo.CurrentUICulture.Name;
-            var lanuage = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+            var languageLCID = CultureInfo.CurrentUICulture.Name;
+            var language = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
             var offset = TimeZoneInfo.Local.BaseUtcOffset.ToString();
             var osver = this.ReadByWMI<string>("root\\cimv2", "Win32_OperatingSystem", "Version", null);
             var osarchitecture = this.ReadByWMI<string>("root\\cimv2", "Win32_OperatingSystem", "OSArchitecture", null);
@@ -242,9 +242,9 @@ namespace AutoXSetup.Help
             //时区偏移，如东八区为08:00:00
             TimeZone = offset;
             //System Language -zh-en
-            Language = lanuage;
+            Language = language;
             //区域名称，如zh-CN
-            Country = lanuageLCID;
+            Country = languageLCID;
             //device level
             ScreenHeight = (int)height;
             ScreenWidth = (int)width;

@@ -40,8 +40,8 @@ namespace AutoXSetup.Help
         private static string AppVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
         private static string SessionID = Guid.NewGuid().ToString();
         public static string AppChannelName = SetupInfo.Current.Platform.ToString();
-        private static int TotalEvnetCount = 0;
-        private static Dictionary<string, object> StanderData = null;
+        private static int TotalEventCount = 0;
+        private static Dictionary<string, object> StandardData = null;
 
         /// <summary>
         /// Adds "active_tag" and "totalCount" to the caller's dictionary, so passing the same
@@ -50,13 +50,13 @@ namespace AutoXSetup.Help
         public static Dictionary<string, object> GetAnalysisData(string eventName, Dictionary<string, object> eventParams)
         {
             // The counter is not synchronized, so concurrent callers can skip or repeat a count.
-            TotalEvnetCount++;
+            TotalEventCount++;
             eventParams.Add("active_tag", "yes");
-            eventParams.Add("totalCount", TotalEvnetCount.ToString());
+            eventParams.Add("totalCount", TotalEventCount.ToString());
 
             // Copies the cached header block so that "s", "en", "et" and "ep" never land in the
             // shared dictionary; the nested "u" dictionary is still shared by reference.
-            Dictionary<string, object> dictionary = new Dictionary<string, object>(GetStanderData())
+            Dictionary<string, object> dictionary = new Dictionary<string, object>(GetStandardData())
             {
                 { "s", SessionID }, // 会话ID
                 { "en", eventName } // 事件名
@@ -70,13 +70,13 @@ namespace AutoXSetup.Help
             return dictionary;
         }
 
-        private static Dictionary<string, object> GetStanderData()
+        private static Dictionary<string, object> GetStandardData()
         {
             // Built only on the first call; later calls reuse it, so device, app and geo data
             // reflect the moment of the first event.
-            if (StanderData == null)
+            if (StandardData == null)
             {
-                StanderData = new Dictionary<string, object>
+                StandardData = new Dictionary<string, object>
                 {
                     { "u", GetUserInfoData() }, // 用户信息
                     { "a", GetAppInfoData() }, // 应用信息
@@ -89,7 +89,7 @@ namespace AutoXSetup.Help
             // Runs on every event so that attribution data arriving after the first event, such as
             // SemDic or the host results, is merged into "u".
             AddUserKid();
-            return StanderData;
+            return StandardData;
         }
 
         private static Dictionary<string, object> GetAppInfoData()
@@ -187,7 +187,7 @@ namespace AutoXSetup.Help
         {
             try
             {
-                StanderData.TryGetValue("u", out var value);
+                StandardData.TryGetValue("u", out var value);
                 // If "u" were not a dictionary, this cast throws and the outer catch skips the
                 // whole merge.
                 Dictionary<string, object> dictionary = (Dictionary<string, object>)value;
@@ -256,8 +256,8 @@ namespace AutoXSetup.Help
 
                     // Re-inserts the same instance. The visible effect is that "u" moves to the
                     // end of the dictionary's enumeration order.
-                    StanderData.Remove("u");
-                    StanderData.Add("u", dictionary);
+                    StandardData.Remove("u");
+                    StandardData.Add("u", dictionary);
                 }
 
                 // Each host field is written once. A later change to either setup value is not
@@ -279,8 +279,8 @@ namespace AutoXSetup.Help
 
                 if (hostTrackingUpdated)
                 {
-                    StanderData.Remove("u");
-                    StanderData.Add("u", dictionary);
+                    StandardData.Remove("u");
+                    StandardData.Add("u", dictionary);
                 }
             }
             catch (Exception) 
@@ -355,7 +355,7 @@ namespace AutoXSetup.Help
         /// </summary>
         /// <param name="versionCode"></param>
         /// <returns></returns>
-        public static string ChnageChannelVersionCode(string versionCode)
+        public static string ChangeChannelVersionCode(string versionCode)
         {
             try
             {

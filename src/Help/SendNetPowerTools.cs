@@ -22,7 +22,7 @@ namespace AutoXSetup.Help
         /// <summary>
         /// runPath is not sent; only a shortened save path is reported.
         /// </summary>
-        public static void TrackApplicationStartFaileLocation(string savePath,String runPath)
+        public static void TrackApplicationStartFailedLocation(string savePath,String runPath)
         {
             try
             {
@@ -190,7 +190,7 @@ namespace AutoXSetup.Help
 
       
 
-        public static void TrackKidDownComplet(bool isKid,string kids="")
+        public static void TrackKidDownComplete(bool isKid,string kids="")
         {
             RecordInstallerStep("kid获取", isKid ? kids : "未获取到kid");
         }

@@ -9,7 +9,7 @@ namespace AutoXSetup.Until
         /// <summary>
         /// 用户目录(AppData)下 folderName 文件夹中的 fileName 路径，文件夹不存在时创建
         /// </summary>
-        public static string CreatUserRoleFilePath(string fileName, string folderName)
+        public static string CreateUserRoleFilePath(string fileName, string folderName)
         {
             string folderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), folderName);
             Directory.CreateDirectory(folderPath);

@@ -21,19 +21,19 @@ namespace Installer.Tests
         }
 
         [Fact]
-        public void CompletDownConfigFileSavesAndReadsTheAccount()
+        public void CompleteDownConfigFileSavesAndReadsTheAccount()
         {
             backEnd.Write("account.json", BackEnd.Account);
             SetupInfo.Current.url = backEnd.Url("account.json");
 
-            Assert.True(AccountConfig.CompletDownConfigFile());
+            Assert.True(AccountConfig.CompleteDownConfigFile());
             Assert.Equal("k1", SetupInfo.Current.config_dic["secret"]);
             Assert.Equal("s1", SetupInfo.Current.config_sign);
             Assert.Equal("t1", SetupInfo.Current.config_token);
             Assert.Equal(backEnd.Root + "/", SetupInfo.Current.config_domain);
 
             SetupInfo.Current.url = backEnd.Url("none.json");
-            Assert.False(AccountConfig.CompletDownConfigFile());
+            Assert.False(AccountConfig.CompleteDownConfigFile());
         }
 
         [Fact]

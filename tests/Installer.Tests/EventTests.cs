@@ -49,7 +49,7 @@ namespace Installer.Tests
 
             // Attribution with no keyword key is merged again on each event; the role set after
             // the first event still reaches the next one.
-            typeof(AnalysisData).GetField("StanderData", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            typeof(AnalysisData).GetField("StandardData", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             SendNetPowerTools.SemDic = new Dictionary<string, object> { { "groupid", "g-3" } };
             string role = SetupInfo.Current.DownloadCdnRole;
             SetupInfo.Current.DownloadCdnRole = "";
@@ -66,7 +66,7 @@ namespace Installer.Tests
         [Fact]
         public void CalrefenDiagnosticsReportOnlyTheMirrorHost()
         {
-            string saved = Utils.CreatUserRoleFilePath("calrefen_download_event.txt", SetupInfo.Current.Role_OutermostFolder);
+            string saved = Utils.CreateUserRoleFilePath("calrefen_download_event.txt", SetupInfo.Current.Role_OutermostFolder);
             File.Delete(saved);
             var diagnostics = new CalrefenDownloadDiagnostics();
 

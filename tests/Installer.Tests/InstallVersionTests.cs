@@ -19,11 +19,11 @@ namespace Installer.Tests
             };
             for (int i = 0; i < 20; i++)
             {
-                Assert.Equal("b", InstallVersion.configeRoluTraffic(onlyB, true));
+                Assert.Equal("b", InstallVersion.ConfigRoleTraffic(onlyB, true));
             }
-            Assert.Equal("a", InstallVersion.configeRoluTraffic(new List<Dictionary<string, string>>(), true));
+            Assert.Equal("a", InstallVersion.ConfigRoleTraffic(new List<Dictionary<string, string>>(), true));
             var zeroTotal = new List<Dictionary<string, string>> { new Dictionary<string, string> { { "b", "0" } } };
-            Assert.Equal("a", InstallVersion.configeRoluTraffic(zeroTotal, true));
+            Assert.Equal("a", InstallVersion.ConfigRoleTraffic(zeroTotal, true));
         }
 
         [Fact]

@@ -48,23 +48,23 @@ namespace Installer.Tests
         }
 
         [Fact]
-        public void LoadChangeLanuageTakesTheSharedLanguageFile()
+        public void LoadChangeLanguageTakesTheSharedLanguageFile()
         {
             var setup = SetupInfo.Current;
-            string languageFile = Utils.CreatUserRoleFilePath("Language.txt", setup.Role_OutermostFolder);
+            string languageFile = Utils.CreateUserRoleFilePath("Language.txt", setup.Role_OutermostFolder);
             string langCode = setup.LangCode, cultureName = setup.UICulture_Name;
             try
             {
                 File.WriteAllText(languageFile, "ru\r\n");
-                setup.LoadChangeLanuage();
+                setup.LoadChangeLanguage();
                 Assert.Equal(new[] { "ru", "ru-RU" }, new[] { setup.LangCode, setup.UICulture_Name });
 
                 File.WriteAllText(languageFile, "zh");
-                setup.LoadChangeLanuage();
+                setup.LoadChangeLanguage();
                 Assert.Equal(new[] { "zh", "zh-CN" }, new[] { setup.LangCode, setup.UICulture_Name });
 
                 File.Delete(languageFile);
-                setup.LoadChangeLanuage();
+                setup.LoadChangeLanguage();
                 Assert.Equal(new[] { "zh", "zh-CN" }, new[] { setup.LangCode, setup.UICulture_Name });
             }
             finally
