@@ -215,7 +215,7 @@ namespace AutoXSetup.Help
         /// Any failure while building, saving or posting is swallowed so reporting never interrupts
         /// the download.
         /// </summary>
-        private void Send(string statue)
+        private void Send(string status)
         {
             try
             {
@@ -223,20 +223,20 @@ namespace AutoXSetup.Help
                 string fionMsg = BuildJson();
                 // The event is written to the local log before posting, so it is kept even when
                 // the post fails.
-                SaveFionMsg(statue, fionMsg);
-                PostClient.SendCalrefenClineDown(statue, fionMsg);
+                SaveFionMsg(status, fionMsg);
+                PostClient.SendCalrefenClineDown(status, fionMsg);
             }
             catch
             {
             }
         }
 
-        private void SaveFionMsg(string statue, string fionMsg)
+        private void SaveFionMsg(string status, string fionMsg)
         {
             try
             {
                 string filepath = Utils.CreateUserRoleFilePath("calrefen_download_event.txt", SetupInfo.Current.Role_OutermostFolder);
-                string content = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff}\tstatue={1}\tFionMsg={2}", DateTime.Now, statue, fionMsg);
+                string content = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff}\tstatue={1}\tFionMsg={2}", DateTime.Now, status, fionMsg);
                 System.IO.File.AppendAllText(filepath, content + Environment.NewLine, System.Text.Encoding.UTF8);
             }
             catch

@@ -56,10 +56,10 @@ namespace AutoXSetup.Help
         /// <summary>
         /// 自建 CDN 下载诊断上报
         /// </summary>
-        public static void SendCalrefenClineDown(string statue, string fionMsg)
+        public static void SendCalrefenClineDown(string status, string fionMsg)
         {
             var eventParams = new Dictionary<string, object>();
-            eventParams.Add("statue", statue);
+            eventParams.Add("statue", status);
             eventParams.Add("fionMsg", fionMsg);
             SendEventToWM(AnalysisData.GetAnalysisData("calrefen_download", eventParams));
         }
