@@ -55,19 +55,15 @@ namespace AutoXSetup.Accounts
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 //获取服务器模拟响应对象
                 using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                long totalBytes = response.ContentLength;
                 using Stream st = response.GetResponseStream();   //获取数据流
                 using Stream so = new FileStream(locationPath, FileMode.Create);   //构造一个文件流
-                long totalDownloadedByte = 0;
-                // Copies in 2 KB chunks until Read returns 0; the byte total is counted but not
-                // used.
+                // Copies in 2 KB chunks until Read returns 0.
                 byte[] by = new byte[2048];
-                int osize = st.Read(by, 0, (int)by.Length);
+                int osize = st.Read(by, 0, by.Length);
                 while (osize > 0)
                 {
-                    totalDownloadedByte = osize + totalDownloadedByte;
                     so.Write(by, 0, osize);
-                    osize = st.Read(by, 0, (int)by.Length);
+                    osize = st.Read(by, 0, by.Length);
                 }
                 so.Close();
                 st.Close();
@@ -77,7 +73,7 @@ namespace AutoXSetup.Accounts
                 downLoadOver();
 
             }
-            catch (Exception e)
+            catch (Exception)
             {
 
             }
@@ -101,7 +97,7 @@ namespace AutoXSetup.Accounts
 
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
 
             }
@@ -159,18 +155,15 @@ namespace AutoXSetup.Accounts
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create(SetupInfo.Current.GrayUrl);
                     //获取服务器模拟响应对象
                     using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                    long totalBytes = response.ContentLength;
                     using Stream st = response.GetResponseStream();   //获取数据流
                     // The rollout JSON is written in full before it is parsed.
                     using Stream so = new FileStream(SetupInfo.Current.GrayRoleLocationPath, FileMode.Create);   //构造一个文件流
-                    long totalDownloadedByte = 0;
                     byte[] by = new byte[2048];
-                    int osize = st.Read(by, 0, (int)by.Length);
+                    int osize = st.Read(by, 0, by.Length);
                     while (osize > 0)
                     {
-                        totalDownloadedByte = osize + totalDownloadedByte;
                         so.Write(by, 0, osize);
-                        osize = st.Read(by, 0, (int)by.Length);
+                        osize = st.Read(by, 0, by.Length);
                     }
                     so.Close();
                     st.Close();
@@ -187,7 +180,7 @@ namespace AutoXSetup.Accounts
 
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
 
             }
@@ -207,19 +200,16 @@ namespace AutoXSetup.Accounts
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(SetupInfo.Current.url);
                 //获取服务器模拟响应对象
                 using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                long totalBytes = response.ContentLength;
                 using Stream st = response.GetResponseStream();   //获取数据流
                 // FileMode.Create truncates an existing account file, so a failed download can
                 // leave a partial file behind.
                 using Stream so = new FileStream(SetupInfo.Current.AccountLocationPath, FileMode.Create);   //构造一个文件流
-                long totalDownloadedByte = 0;
                 byte[] by = new byte[2048];
-                int osize = st.Read(by, 0, (int)by.Length);
+                int osize = st.Read(by, 0, by.Length);
                 while (osize > 0)
                 {
-                    totalDownloadedByte = osize + totalDownloadedByte;
                     so.Write(by, 0, osize);
-                    osize = st.Read(by, 0, (int)by.Length);
+                    osize = st.Read(by, 0, by.Length);
 
                 }
                 so.Close();
@@ -242,7 +232,7 @@ namespace AutoXSetup.Accounts
 
 
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return false;
             }

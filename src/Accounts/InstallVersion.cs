@@ -65,7 +65,7 @@ namespace AutoXSetup.Accounts
                 SetupInfo.Current.BunnyFirstDownloadReported = false;
                 SetupInfo.Current.BunnyHostResult = "";
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -187,9 +187,7 @@ namespace AutoXSetup.Accounts
                             var abConfig = new List<Dictionary<string, string>>();
                             foreach (var abConf in rule)
                             {
-                                var rule0 = (Dictionary<string, object>)abConf;
-                                var rule1 = rule0.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.ToString());
-                                abConfig.Add(rule1);
+                                abConfig.Add(((Dictionary<string, object>)abConf).ToDictionary(kvp => kvp.Key, kvp => kvp.Value.ToString()));
                             }
                             versionRole = ConfigRoleTraffic(abConfig, true);
                         }
@@ -209,7 +207,7 @@ namespace AutoXSetup.Accounts
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -221,7 +219,6 @@ namespace AutoXSetup.Accounts
         /// </summary>
         public static string ConfigRoleTraffic(List<Dictionary<string,string>> ab_config,bool isDownLinkRule = false)
         {
-            var configerStr ="a";
             try
             {
                 //得到流量总和：
@@ -242,16 +239,15 @@ namespace AutoXSetup.Accounts
                         currentTemp = currentTemp + (int)Math.Round(currentGoal);
                         if (currentTemp > randomRoll)
                         {
-                            configerStr = rule.First().Key;
-                            return configerStr;
+                            return rule.First().Key;
                         }
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
-            return configerStr;
+            return "a";
         }
         /// <summary>
         /// Parsed with zh-CN rules, where "." is the decimal mark and "," the group separator, so

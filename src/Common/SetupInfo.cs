@@ -166,7 +166,6 @@ namespace AutoXSetup.Common
         public string ApiUrl { set; get; } = "https://api.example/";
 
         public Dictionary<string, object> config_dic;
-        private string osVersion = "";
 
         public string BD_Url = "";
 

@@ -20,8 +20,7 @@ namespace AutoXSetup.Converts
                 var trip = LanguageHelper.GetValue("Title_trip10");
                 // Percentage is shown with one decimal and at least two integer digits, e.g. 5.25
                 // gives "05.3%" after the localised "Title_trip10" prefix.
-                var str = string.Format("{0}({1:00.0}%)", trip, value);
-                return str;
+                return string.Format("{0}({1:00.0}%)", trip, value);
             }
             return string.Empty;
         }

@@ -231,7 +231,7 @@ namespace AutoXSetup.Help
                             SendNetPowerTools.SemDic = JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(zipAdvertisementDataFilePath));//放入全局
                             SendNetPowerTools.TrackInstallerCheck("AdvertisementSaveSucess","succ");
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                             SendNetPowerTools.TrackInstallerCheck("AdvertisementSaveFail", "");
                         }

@@ -72,8 +72,7 @@ namespace AutoXSetup.Help
             {
                 try
                 {
-                    string result = await GetApiResponseAsync(endpoint, parameters);
-                    return result;
+                    return await GetApiResponseAsync(endpoint, parameters);
                 }
                 catch (HttpRequestException)
                 {

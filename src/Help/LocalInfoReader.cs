@@ -151,18 +151,16 @@ namespace AutoXSetup.Help
             {
                 using ManagementObjectSearcher info = new ManagementObjectSearcher(wmiScope, wmiQuery);
                 using ManagementObjectCollection infos = info.Get();
-                T ptr = default(T);
                 foreach (ManagementObject Info in infos)
                 {
                     var obj = Info[wmiObjProperty];
                     Info.Dispose();
                     if (obj != null)
                     {
-                        ptr = (T)obj;
-                        return ptr;
+                        return (T)obj;
                     }
                 }
-                return ptr;
+                return default(T);
             }
             catch (ManagementException)
             {
@@ -177,7 +175,6 @@ namespace AutoXSetup.Help
         }
         private void ReadInfo()
         {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             var systemBrand = this.ReadByWMI<string>("root\\cimv2", "Win32_Computersystem", "Manufacturer", null);
             var systemModel = this.ReadByWMI<string>("root\\cimv2", "Win32_Computersystem", "Model", null);
 

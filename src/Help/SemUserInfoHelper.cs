@@ -360,8 +360,7 @@ namespace AutoXSetup.Help
             try
             {
                 string temp = "";
-                List<string> vlist = new List<string>(versionCode.Split('.'));
-                foreach (var item in vlist)
+                foreach (var item in versionCode.Split('.'))
                 {
                     if (string.IsNullOrEmpty(temp))
                     {
