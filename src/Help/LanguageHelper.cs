@@ -23,7 +23,7 @@ namespace AutoXSetup.Help
             try
             {
                 var langcode = SetupInfo.Current.LangCode;
-                var langname = SetupInfo.Current.UICulture_Name; ;
+                var langname = SetupInfo.Current.UICulture_Name;
                 string lang_name = LangRdTrans(langcode, langname);
                 dict.Source = new System.Uri("pack://application:,,,/AutoXSetup;component/Lang/" + lang_name + ".xaml", System.UriKind.RelativeOrAbsolute);
             }
