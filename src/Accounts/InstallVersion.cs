@@ -23,21 +23,6 @@ namespace AutoXSetup.Accounts
         {
             try
             {
-                string versionStr = "";
-                foreach (string key in versionDic.Keys)
-                {
-                    if (!key.Contains("url"))
-                    {
-                        if (versionStr.Length == 0)
-                        {
-                            versionStr = versionDic[key];
-                        }
-                        else
-                        {
-                            versionStr = versionStr + "-" + versionDic[key];
-                        }
-                    }
-                }
                 if (!string.IsNullOrEmpty(ruleStr))
                 {
                     // Only a one-character role is looked up directly. If that key is missing the
